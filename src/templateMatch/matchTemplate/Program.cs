@@ -731,7 +731,7 @@ namespace matchTemplate
         System.Collections.Generic.List<int> deemedSimilarityResults = new System.Collections.Generic.List<int>();
 
         // 被探索画像ファイルを読み込む
-        var searchedFileStream = (System.IO.FileStream)null;
+        System.IO.FileStream searchedFileStream = null;
         var retryWatch = System.Diagnostics.Stopwatch.StartNew();
         for (var retries = 0; retryWatch.ElapsedMilliseconds < RETRY_TIMEOUT && retries <= RETRY_COUNT; retries++)
         {
@@ -771,7 +771,7 @@ namespace matchTemplate
 
         using (searchedFileStream)
         {
-          var sourceBitmap = (System.Drawing.Bitmap)null;
+          System.Drawing.Bitmap sourceBitmap = null;
 
           try
           {
@@ -841,11 +841,8 @@ namespace matchTemplate
                 sourceBitmap.SelectActiveFrame(frameDimension, searchedFrameIndex);
                 
                 // 被探索画像の解像度
-                var searchedHorizontalResolution = (float)0;
-                var searchedVerticalResolution = (float)0;
-
-                searchedHorizontalResolution = sourceBitmap.HorizontalResolution;
-                searchedVerticalResolution = sourceBitmap.VerticalResolution;
+                var searchedHorizontalResolution = sourceBitmap.HorizontalResolution;
+                var searchedVerticalResolution = sourceBitmap.VerticalResolution;
                 if (searchedHorizontalResolution <= 0 || searchedVerticalResolution <= 0)
                 {
                   Result(19, "被探索画像の解像度の取得に失敗しました。");
@@ -970,7 +967,7 @@ namespace matchTemplate
                               var templateFile = templateFileNames[_templateIndex];
 
                               // テンプレートファイルを読み込み
-                              var templateFileStream = (System.IO.FileStream)null;
+                              System.IO.FileStream templateFileStream = null;
                               var subRetryWatch = System.Diagnostics.Stopwatch.StartNew();
                               for (var retries = 0; subRetryWatch.ElapsedMilliseconds < RETRY_TIMEOUT && retries <= RETRY_COUNT; retries++)
                               {
@@ -1030,7 +1027,7 @@ namespace matchTemplate
                                   return;
                                 }
 
-                                var templateBitmap = (System.Drawing.Bitmap)null;
+                                System.Drawing.Bitmap templateBitmap = null;
 
                                 try
                                 {
@@ -1061,11 +1058,8 @@ namespace matchTemplate
                                     return;
                                   }
 
-                                  var templateHorizontalResolution = (float)0;
-                                  var templateVerticalResolution = (float)0;
-
-                                  templateHorizontalResolution = templateBitmap.HorizontalResolution;
-                                  templateVerticalResolution = templateBitmap.VerticalResolution;
+                                  var templateHorizontalResolution = templateBitmap.HorizontalResolution;
+                                  var templateVerticalResolution = templateBitmap.VerticalResolution;
                                   if (templateHorizontalResolution <= 0 || templateVerticalResolution <= 0)
                                   {
                                     Result(16, "テンプレート画像の解像度の取得に失敗しました。");
@@ -1091,19 +1085,18 @@ namespace matchTemplate
                                   System.Drawing.Bitmap resizedTemplateBitmap = null;
 
                                   // 解像度が異なっていた時
-                                  if (System.Math.Round((double)searchedHorizontalResolution) != System.Math.Round((double)templateHorizontalResolution) ||
-                                    System.Math.Round((double)searchedVerticalResolution) != System.Math.Round((double)templateVerticalResolution))
+                                  if (System.Math.Round(searchedHorizontalResolution) != System.Math.Round(templateHorizontalResolution) ||
+                                    System.Math.Round(searchedVerticalResolution) != System.Math.Round(templateVerticalResolution))
                                   {
                                     // 解像度が異なっていた時は被探索画像の解像度に合わせてテンプレート画像のサイズを調整する
                                     double newTemplateWidth = (double)templateBitmap.Width * (searchedHorizontalResolution / templateHorizontalResolution); // 被探査画像の解像度が基準
                                     double newTemplateHeight = (double)templateBitmap.Height * (searchedVerticalResolution / templateVerticalResolution); // 被探査画像の解像度が基準
 
                                     // テンプレート画像と被探索画像のピクセルフォーマットを比較して、情報量が多い方に調整する
-                                    var pixelFormat = (System.Drawing.Imaging.PixelFormat)(
+                                    var pixelFormat =
                                       ColorDepth(System.Drawing.Imaging.PixelFormat.Format24bppRgb) < ColorDepth(searchedPixelFormat) ? // 24bppRgb = 24bit = 8bit R + 8bit G + 8bit B
-                                        (int)searchedPixelFormat :
-                                        (int)System.Drawing.Imaging.PixelFormat.Format24bppRgb
-                                    );
+                                        searchedPixelFormat :
+                                        System.Drawing.Imaging.PixelFormat.Format24bppRgb;
 
                                     resizedTemplateBitmap = new System.Drawing.Bitmap(
                                       RoundToInt(newTemplateWidth),
@@ -1188,10 +1181,10 @@ namespace matchTemplate
                                             break;
 
                                           case UnitType.Inch:
-                                            resultValues.Add(System.Math.Round((double)(maxLoc.X / searchedHorizontalResolution), 2).ToString()); // X座標
-                                            resultValues.Add(System.Math.Round((double)(maxLoc.Y / searchedVerticalResolution), 2).ToString()); // Y座標
-                                            resultValues.Add(System.Math.Round((double)(resizedTemplateBitmap.Width / searchedHorizontalResolution), 2).ToString()); // 幅
-                                            resultValues.Add(System.Math.Round((double)(resizedTemplateBitmap.Height / searchedVerticalResolution), 2).ToString()); // 高さ
+                                            resultValues.Add(System.Math.Round(maxLoc.X / searchedHorizontalResolution, 2).ToString()); // X座標
+                                            resultValues.Add(System.Math.Round(maxLoc.Y / searchedVerticalResolution, 2).ToString()); // Y座標
+                                            resultValues.Add(System.Math.Round(resizedTemplateBitmap.Width / searchedHorizontalResolution, 2).ToString()); // 幅
+                                            resultValues.Add(System.Math.Round(resizedTemplateBitmap.Height / searchedVerticalResolution, 2).ToString()); // 高さ
                                             break;
 
                                           default: // UnitType.Pixel

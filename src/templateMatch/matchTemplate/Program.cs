@@ -7,7 +7,7 @@ namespace matchTemplate
     private const int THREAD_COUNT_DEFAULT   = 8;  // 並列処理最大スレッド数デフォルト
     private const int RETRY_WAIT             = 200; // 応答なし時の待機時間
     private const int RETRY_COUNT            = 15;  // 応答なし時のリトライ回数 RETRY_WAIT * RETRY_COUNT = 3秒間
-    private const int RETRY_TIMEOUT          = 3000;  // 応答なし時のリトライ回数 RETRY_WAIT * RETRY_COUNT = 3秒間
+    private const int RETRY_TIMEOUT          = RETRY_WAIT * RETRY_COUNT;  // 応答なし時のリトライ時間 3秒間
 
     private const double INCH_TO_MM          = 25.4;   // インチ→ミリメートル
     private const double MM_TO_INCH            = 0.03937; // ミリメートル→インチ

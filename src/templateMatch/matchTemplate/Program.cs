@@ -1435,14 +1435,14 @@ namespace matchTemplate
         }
 
         // ページ(フレーム)あたりの最も高いマッチング結果のテンプレート画像インデックス
-        var maxValueTemplateIndexes = new System.Collections.Generic.List<double>();
+        var frameMaxValues = new System.Collections.Generic.List<double>();
         var maxValueTemplateFileIndexes = new System.Collections.Generic.List<int>();
 
         for (var searchedFrameIndex = 0; searchedFrameIndex < allMaxValues.Count; searchedFrameIndex++)
         {
-          if (maxValueTemplateIndexes.Count < (searchedFrameIndex + 1))
+          if (frameMaxValues.Count < (searchedFrameIndex + 1))
           {
-            maxValueTemplateIndexes.Add(0);
+            frameMaxValues.Add(0);
           }
           if (maxValueTemplateFileIndexes.Count < (searchedFrameIndex + 1))
           {
@@ -1469,7 +1469,7 @@ namespace matchTemplate
             // それのみとマッチング結果とする
             if (0 <= deemedSimilarityResults[searchedFrameIndex])
             {
-              maxValueTemplateIndexes[searchedFrameIndex] = allMaxValues[searchedFrameIndex][deemedSimilarityResults[searchedFrameIndex]];
+              frameMaxValues[searchedFrameIndex] = allMaxValues[searchedFrameIndex][deemedSimilarityResults[searchedFrameIndex]];
               maxValueTemplateFileIndexes[searchedFrameIndex] = deemedSimilarityResults[searchedFrameIndex];
             }
             else
@@ -1477,9 +1477,9 @@ namespace matchTemplate
               // テンプレート画像数分のPageのマッチングした中で最も類似度が高いテンプレート画像を判定する
               for (var i = 0; i < allMaxValues[searchedFrameIndex].Count; i++)
               {
-                if (maxValueTemplateIndexes[searchedFrameIndex] < allMaxValues[searchedFrameIndex][i])
+                if (frameMaxValues[searchedFrameIndex] < allMaxValues[searchedFrameIndex][i])
                 {
-                  maxValueTemplateIndexes[searchedFrameIndex] = allMaxValues[searchedFrameIndex][i];
+                  frameMaxValues[searchedFrameIndex] = allMaxValues[searchedFrameIndex][i];
                   maxValueTemplateFileIndexes[searchedFrameIndex] = i;
                 }
               }

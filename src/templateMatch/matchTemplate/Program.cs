@@ -1595,7 +1595,7 @@ namespace matchTemplate
         case System.Drawing.Imaging.PixelFormat.Format4bppIndexed:
           return 4;
 
-        // 8bit/pixelグレイスケール 2の8乗=256で256色を表現 2の4乗=256で256種類の明るさを表現
+        // 8bit/pixelグレイスケール 2の8乗=256で256色を表現 2の8乗=256で256種類の明るさを表現
         case System.Drawing.Imaging.PixelFormat.Format8bppIndexed:
           return 8;
 
